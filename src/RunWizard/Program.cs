@@ -8,7 +8,6 @@ namespace RunWizard
 		[STAThread]
 		private static void Main()
 		{
-			Application.EnableVisualStyles();
 			Application.Run(new RunWizardForm());
 		}
 	}
