@@ -109,12 +109,13 @@ namespace RunWizard
 			attributes.msi_file = packageTextBox.Text.Trim();
 			attributes.transforms = new ArrayList();
 			ArrayList names = new ArrayList();
-			foreach (string transform in transformsTextBox.Text.Split(';'))
+			foreach (string entry in transformsTextBox.Text.Split(';'))
 			{
-				if (transform.Trim().Length > 0)
+				string transform = entry.Trim();
+				if (transform.Length > 0)
 				{
-					attributes.transforms.Add(transform.Trim());
-					names.Add(Path.GetFileName(transform.Trim()));
+					attributes.transforms.Add(transform);
+					names.Add(Path.GetFileName(transform));
 				}
 			}
 			attributes.transformProperty = names.Count > 0 ? "TRANSFORMS=" + String.Join(";", (string[])names.ToArray(typeof(string))) : "";

@@ -106,7 +106,7 @@ namespace System.Management
 					log.WriteLine("{0} is not installed.", productName);
 					return 1605;
 				}
-				RemoveProduct(machineFolder, productName);
+				products.Remove(productName);
 				log.WriteLine("Removed {0}.", productName);
 			}
 			else
@@ -114,10 +114,10 @@ namespace System.Management
 				if (!products.Contains(productName))
 				{
 					products.Add(productName);
-					WriteProducts(machineFolder, products);
 				}
 				log.WriteLine("Installed {0}.", productName);
 			}
+			WriteProducts(machineFolder, products);
 			return 0;
 		}
 

@@ -124,11 +124,12 @@ EXPORT UINT MsiDatabaseOpenViewW(MSIHANDLE hDatabase, const gunichar2 *szQuery, 
 EXPORT UINT MsiViewExecute(MSIHANDLE hView, MSIHANDLE hRecord)
 {
 	LibmsiQuery *query = get_handle(hView, LIBMSI_TYPE_QUERY);
-	if (query == NULL || (hRecord != 0 && get_handle(hRecord, LIBMSI_TYPE_RECORD) == NULL))
+	LibmsiRecord *parameters = get_handle(hRecord, LIBMSI_TYPE_RECORD);
+	if (query == NULL || (hRecord != 0 && parameters == NULL))
 	{
 		return ERROR_INVALID_HANDLE;
 	}
-	return libmsi_query_execute(query, get_handle(hRecord, LIBMSI_TYPE_RECORD), NULL) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
+	return libmsi_query_execute(query, parameters, NULL) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
 }
 
 EXPORT UINT MsiViewFetch(MSIHANDLE hView, MSIHANDLE *phRecord)
