@@ -137,7 +137,11 @@ namespace RunWizard
 		private void uninstallButton_Click(object sender, EventArgs e)
 		{
 			MsiRunnerHandler handler = new MsiRunnerHandler(GetAttributes());
-			handler.UninstallMSI();
+			if (!handler.UninstallMSI() && handler.ReturnedResult == 0)
+			{
+				resultTextBox.Text = "The product could not be removed from the target machine.";
+				return;
+			}
 			ShowOutcome(handler);
 		}
 
