@@ -157,7 +157,6 @@ namespace Solnelio.RunWizard
 			catch (Exception e)
 			{
 				string messageLower = e.Message.ToLower().Trim();
-				System.Windows.Forms.MessageBox.Show(messageLower);
 				// The lower-cased message is matched exactly, so any other wording falls through
 				// to the raw message.
 				if (messageLower.Equals("not found"))
@@ -279,6 +278,7 @@ namespace Solnelio.RunWizard
 					cabsToCopy.Add(value);
 				}
 				Msidb.MsiRecordClearData(hRecord);
+				Msidb.MsiCloseHandle(hRecord);
 			}
 			Msidb.MsiViewClose(hView);
 			Msidb.MsiCloseHandle(hView);
