@@ -48,7 +48,7 @@ namespace Solnelio.RunWizard
 
 			// Uncompressed source files sit beside the package and are never copied, so such
 			// packages are rejected before anything reaches the remote share.
-			if (HasUncmopressedMediaFiles(runInformation.msi_file))
+			if (HasUncompressedMediaFiles(runInformation.msi_file))
 			{
 				returnedResult = 2005;
 				return false;
@@ -288,7 +288,7 @@ namespace Solnelio.RunWizard
 			return cabsToCopy;
 		}
 
-		private bool HasUncmopressedMediaFiles(string fileName)
+		private bool HasUncompressedMediaFiles(string fileName)
 		{
 			IntPtr hDatabase = IntPtr.Zero;
 			Msidb.MsiOpenDatabase(fileName, Msidb.MSIDBOPEN.MSIDBOPEN_READONLY, ref hDatabase);
