@@ -274,8 +274,7 @@ namespace Solnelio.RunWizard
 				Msidb.MsiRecordGetString(hRecord, 4, szBuffer, ref bufferSize);
 				if (!szBuffer.StartsWith("#"))
 				{
-					string value = szBuffer.Trim().TrimEnd(new char[] {'\0'}).Trim();
-					cabsToCopy.Add(value);
+					cabsToCopy.Add(szBuffer.Trim().TrimEnd(new char[] {'\0'}).Trim());
 				}
 				Msidb.MsiRecordClearData(hRecord);
 				Msidb.MsiCloseHandle(hRecord);
